@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -10,8 +11,13 @@ namespace PelroRia
 {
     internal static class Program
     {
-        private const string DownloadEndpoint =
+        private static readonly string DownloadEndpoint =
+            ConfigurationManager.AppSettings["DownloadEndpoint"] ??
             "https://www.launcher.example/api/actDown.php?PgMode=launcherDownload";
+
+        private static readonly string UploadFilesEndpoint =
+            ConfigurationManager.AppSettings["UploadFilesEndpoint"] ??
+            "http://bbs.launcher.example/mmsv/launcher_upload_files.php";
 
         private const string TEST_UPLOAD_USER_ID = "testuser";
         private const string TEST_UPLOAD_USER_AUTH = "<UPLOAD_USER_AUTH>";
@@ -142,8 +148,7 @@ namespace PelroRia
             );
 
             string downloadUrl =
-                "https://www.launcher.example/api/actDown.php" +
-                "?PgMode=launcherDownload" +
+                DownloadEndpoint +
                 "&token=" +
                 Uri.EscapeDataString(token);
 
@@ -165,7 +170,7 @@ namespace PelroRia
                 return;
             }
 
-            await File.WriteAllBytesAsync(
+            File.WriteAllBytes(
                 hdFile,
                 hdBytes
             );
@@ -199,10 +204,12 @@ namespace PelroRia
                 return;
             }
 
-            string[] numbers = fileNos.Split(
-                ',',
-                StringSplitOptions.RemoveEmptyEntries |
-                StringSplitOptions.TrimEntries
+            string[] numbers = Array.FindAll(
+                Array.ConvertAll(
+                    fileNos.Split(','),
+                    fileNo => fileNo.Trim()
+                ),
+                fileNo => fileNo.Length != 0
             );
 
             if (numbers.Length == 0)
@@ -267,7 +274,7 @@ namespace PelroRia
 
             WebBBSClass webCtrl = new WebBBSClass();
 
-            webCtrl.MyFileSelected += delegate(
+            webCtrl.UpSelectComplete += delegate(
                 string strPath,
                 string strSize,
                 string strMode)
@@ -342,9 +349,9 @@ namespace PelroRia
                         }
                     );
 
-                    // DrateTra 서버가 사용하는 고정 endpoint는 변경하지 않음
+                    // DrateTra 서버가 사용하는 endpoint (UploadFilesEndpoint 설정)
                     HttpResponseMessage response = client.PostAsync(
-                        "http://bbs.launcher.example/mmsv/launcher_upload_files.php",
+                        UploadFilesEndpoint,
                         content
                     ).GetAwaiter().GetResult();
 
@@ -397,7 +404,7 @@ namespace PelroRia
             {
                 string[] item =
                     part.Split(
-                        '=',
+                        new char[] { '=' },
                         2
                     );
 

@@ -148,6 +148,27 @@ namespace Interop.LanneNex
 		[DispId(13)]
 		[MethodImpl(MethodImplOptions.InternalCall)]
 		public virtual extern void ReflashCashCount();
+
+		public virtual extern event _IWebBBSEvents_InstallCompleteEventEventHandler InstallCompleteEvent;
+
+		public virtual extern event _IWebBBSEvents_UpSelectCompleteEventHandler UpSelectComplete;
+	}
+
+	[ComImport]
+	[Guid("086BE2CA-002A-4ADC-82A5-8DA6E109D6C0")]
+	[CoClass(typeof(WebBBSClass))]
+	public interface WebBBS : IWebBBS, _IWebBBSEvents_Event
+	{
+	}
+
+	[ComEventInterface(typeof(_IWebBBSEvents), typeof(_IWebBBSEvents_EventProvider))]
+	[TypeLibType(TypeLibTypeFlags.FHidden)]
+	[ComVisible(false)]
+	public interface _IWebBBSEvents_Event
+	{
+		event _IWebBBSEvents_InstallCompleteEventEventHandler InstallCompleteEvent;
+
+		event _IWebBBSEvents_UpSelectCompleteEventHandler UpSelectComplete;
 	}
 
 	[ComVisible(false)]
