@@ -82,12 +82,17 @@ namespace PelroRia.Tests
         }
 
         [Fact]
-        public void DownloadSavesServerHdAndStartsDrateTraOpen()
+        public void DownloadDropsDayOldHdFilesSavesServerHdAndStartsDrateTraOpen()
         {
             string data = NewFolder();
             string temp = NewFolder();
             string token = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
             File.WriteAllText(Path.Combine(data, token + ".hd"), "download info " + token);
+            string tempHdFolder = Path.Combine(temp, "DrateTra");
+            Directory.CreateDirectory(tempHdFolder);
+            File.WriteAllText(Path.Combine(tempHdFolder, "old.hd"), "");
+            File.SetLastWriteTime(Path.Combine(tempHdFolder, "old.hd"), DateTime.Now.AddDays(-2));
+            File.WriteAllText(Path.Combine(tempHdFolder, "recent.hd"), "");
             TcpListener freePort = new TcpListener(IPAddress.Loopback, 0);
             freePort.Start();
             int port = ((IPEndPoint)freePort.LocalEndpoint).Port;
@@ -111,7 +116,9 @@ namespace PelroRia.Tests
                 }
             }
 
-            string hdFile = Directory.GetFiles(Path.Combine(temp, "DrateTra"), "dratetra_*.hd").Single();
+            Assert.False(File.Exists(Path.Combine(tempHdFolder, "old.hd")));
+            Assert.True(File.Exists(Path.Combine(tempHdFolder, "recent.hd")));
+            string hdFile = Directory.GetFiles(tempHdFolder, "dratetra_*.hd").Single();
             Assert.Equal("download info " + token, File.ReadAllText(hdFile));
 
             string log = Path.Combine(Root, "001_PelroRia", "bin", Configuration, "net48", "DrateTraOpen.log");
@@ -121,11 +128,12 @@ namespace PelroRia.Tests
         }
 
         [Fact]
-        public void UploadTestDrivesControlWithTrimmedFileNumbersInOrder()
+        public void UploadTestDrivesControlWithTrimmedFileNumbersInOrderOrSingleFileNo()
         {
             string output = RunLauncher("dratetra://upload-test?fileNos=%203,1,,2", NewFolder());
 
             Assert.Contains("UpLoadEnd testuser 3 1 2", output);
+            Assert.Contains("UpLoadEnd testuser 7", RunLauncher("dratetra://upload-test?fileNo=7", NewFolder()));
         }
     }
 }
