@@ -121,7 +121,7 @@ namespace PelroRia.Tests
             string hdFile = Directory.GetFiles(tempHdFolder, "dratetra_*.hd").Single();
             Assert.Equal("download info " + token, File.ReadAllText(hdFile));
 
-            string log = Path.Combine(Root, "001_PelroRia", "bin", Configuration, "net48", "DrateTraOpen.log");
+            string log = Path.Combine(LauncherFolder, "DrateTraOpen.log");
             for (int wait = 0; wait < 100 && !(File.Exists(log) && File.ReadAllText(log).Contains(hdFile)); wait++)
                 Thread.Sleep(200);
             Assert.Contains(hdFile + "\t" + LauncherFolder + "\tdownload info " + token, File.ReadAllText(log));
