@@ -17,7 +17,7 @@ namespace PelroRia
 
         private static readonly string UploadFilesEndpoint =
             ConfigurationManager.AppSettings["UploadFilesEndpoint"] ??
-            "http://bbs.launcher.example/mmsv/launcher_upload_files.php";
+            "https://bbs.launcher.example/mmsv/launcher_upload_files.php";
 
         private const string TEST_UPLOAD_USER_ID = "testuser";
         private const string TEST_UPLOAD_USER_AUTH = "<UPLOAD_USER_AUTH>";
