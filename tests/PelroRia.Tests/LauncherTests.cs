@@ -21,7 +21,7 @@ namespace PelroRia.Tests
             Path.Combine(Root, "stubs", "LanneNex", "bin", Configuration, "net48");
 
         private static readonly string LauncherFolder =
-            Path.Combine(Root, "001_PelroRia", "bin", Configuration, "net48");
+            Path.Combine(Root, "PelroRia", "bin", Configuration, "net48");
 
         private static string FindRoot()
         {
