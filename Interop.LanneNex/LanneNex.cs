@@ -249,17 +249,17 @@ namespace Interop.LanneNex
 				{
 					Init();
 				}
-				_IWebBBSEvents_SinkHelper iWebBBSEvents_SinkHelper = new _IWebBBSEvents_SinkHelper();
+				_IWebBBSEvents_SinkHelper sinkHelper = new _IWebBBSEvents_SinkHelper();
 				int cookie = 0;
 				// Each handler gets its own sink and cookie, rather than one sink fanning out to
 				// many handlers. The cookie is stored so that the remove method can unadvise
 				// exactly this sink.
-				m_ConnectionPoint.Advise(iWebBBSEvents_SinkHelper, out cookie);
-				iWebBBSEvents_SinkHelper.m_dwCookie = cookie;
+				m_ConnectionPoint.Advise(sinkHelper, out cookie);
+				sinkHelper.m_dwCookie = cookie;
 				// The delegate is set after Advise returns. An event fired in between finds a null
 				// delegate and is ignored.
-				iWebBBSEvents_SinkHelper.m_InstallCompleteEventDelegate = pDelegate;
-				m_aEventSinkHelpers.Add(iWebBBSEvents_SinkHelper);
+				sinkHelper.m_InstallCompleteEventDelegate = pDelegate;
+				m_aEventSinkHelpers.Add(sinkHelper);
 			}
 			finally
 			{
@@ -286,16 +286,16 @@ namespace Interop.LanneNex
 					{
 						do
 						{
-							_IWebBBSEvents_SinkHelper iWebBBSEvents_SinkHelper = (_IWebBBSEvents_SinkHelper)m_aEventSinkHelpers[i];
+							_IWebBBSEvents_SinkHelper sinkHelper = (_IWebBBSEvents_SinkHelper)m_aEventSinkHelpers[i];
 							// Only the first matching helper is removed, so a handler added twice
 							// must be removed twice. Helpers that carry only the other event's
 							// delegate are skipped.
-							if (iWebBBSEvents_SinkHelper.m_InstallCompleteEventDelegate != null && iWebBBSEvents_SinkHelper.m_InstallCompleteEventDelegate.Equals(pDelegate))
+							if (sinkHelper.m_InstallCompleteEventDelegate != null && sinkHelper.m_InstallCompleteEventDelegate.Equals(pDelegate))
 							{
 								m_aEventSinkHelpers.RemoveAt(i);
 								// Unadvise runs after the helper has left the list. The cookie is
 								// the one returned by Advise for this helper only.
-								m_ConnectionPoint.Unadvise(iWebBBSEvents_SinkHelper.m_dwCookie);
+								m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
 								// The count was read before RemoveAt, so a value of 1 or less
 								// means the list is now empty. The connection point is then
 								// released and both fields are nulled, and the next add calls Init
@@ -333,12 +333,12 @@ namespace Interop.LanneNex
 				{
 					Init();
 				}
-				_IWebBBSEvents_SinkHelper iWebBBSEvents_SinkHelper = new _IWebBBSEvents_SinkHelper();
+				_IWebBBSEvents_SinkHelper sinkHelper = new _IWebBBSEvents_SinkHelper();
 				int cookie = 0;
-				m_ConnectionPoint.Advise(iWebBBSEvents_SinkHelper, out cookie);
-				iWebBBSEvents_SinkHelper.m_dwCookie = cookie;
-				iWebBBSEvents_SinkHelper.m_UpSelectCompleteDelegate = pDelegate;
-				m_aEventSinkHelpers.Add(iWebBBSEvents_SinkHelper);
+				m_ConnectionPoint.Advise(sinkHelper, out cookie);
+				sinkHelper.m_dwCookie = cookie;
+				sinkHelper.m_UpSelectCompleteDelegate = pDelegate;
+				m_aEventSinkHelpers.Add(sinkHelper);
 			}
 			finally
 			{
@@ -363,14 +363,14 @@ namespace Interop.LanneNex
 					{
 						do
 						{
-							_IWebBBSEvents_SinkHelper iWebBBSEvents_SinkHelper = (_IWebBBSEvents_SinkHelper)m_aEventSinkHelpers[i];
+							_IWebBBSEvents_SinkHelper sinkHelper = (_IWebBBSEvents_SinkHelper)m_aEventSinkHelpers[i];
 							// Same rule as the install event: one helper is removed per call,
 							// matched by delegate equality. Helpers for the install event are
 							// passed over.
-							if (iWebBBSEvents_SinkHelper.m_UpSelectCompleteDelegate != null && iWebBBSEvents_SinkHelper.m_UpSelectCompleteDelegate.Equals(pDelegate))
+							if (sinkHelper.m_UpSelectCompleteDelegate != null && sinkHelper.m_UpSelectCompleteDelegate.Equals(pDelegate))
 							{
 								m_aEventSinkHelpers.RemoveAt(i);
-								m_ConnectionPoint.Unadvise(iWebBBSEvents_SinkHelper.m_dwCookie);
+								m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
 								if (count <= 1)
 								{
 									// When the last helper of either event kind goes, the shared

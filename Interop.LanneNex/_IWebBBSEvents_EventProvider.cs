@@ -46,8 +46,8 @@ namespace Interop.LanneNex
 				{
 					do
 					{
-						_IWebBBSEvents_SinkHelper iWebBBSEvents_SinkHelper = (_IWebBBSEvents_SinkHelper)m_aEventSinkHelpers[i];
-						m_ConnectionPoint.Unadvise(iWebBBSEvents_SinkHelper.m_dwCookie);
+						_IWebBBSEvents_SinkHelper sinkHelper = (_IWebBBSEvents_SinkHelper)m_aEventSinkHelpers[i];
+						m_ConnectionPoint.Unadvise(sinkHelper.m_dwCookie);
 						i++;
 					}
 					while (i < count);
