@@ -226,11 +226,8 @@ namespace Interop.LanneNex
 
 		private void Init()
 		{
-			IConnectionPoint connectionPoint = null;
-			Guid guid = new Guid(new byte[] { 246, 31, 227, 66, 107, 77, 31, 75, 173, 79, 196, 29,
-							139, 152, 189, 27 });
-			((IConnectionPointContainer)m_wkConnectionPointContainer.Target).FindConnectionPoint(ref guid, out connectionPoint);
-			m_ConnectionPoint = connectionPoint;
+			Guid guid = typeof(_IWebBBSEvents).GUID;
+			((IConnectionPointContainer)m_wkConnectionPointContainer.Target).FindConnectionPoint(ref guid, out m_ConnectionPoint);
 			// A fresh list is made each time Init runs, because the last remove sets it to null.
 			m_aEventSinkHelpers = new ArrayList();
 		}
@@ -250,12 +247,10 @@ namespace Interop.LanneNex
 					Init();
 				}
 				_IWebBBSEvents_SinkHelper sinkHelper = new _IWebBBSEvents_SinkHelper();
-				int cookie = 0;
 				// Each handler gets its own sink and cookie, rather than one sink fanning out to
 				// many handlers. The cookie is stored so that the remove method can unadvise
 				// exactly this sink.
-				m_ConnectionPoint.Advise(sinkHelper, out cookie);
-				sinkHelper.m_dwCookie = cookie;
+				m_ConnectionPoint.Advise(sinkHelper, out sinkHelper.m_dwCookie);
 				// The delegate is set after Advise returns. An event fired in between finds a null
 				// delegate and is ignored.
 				sinkHelper.m_InstallCompleteEventDelegate = pDelegate;
@@ -334,9 +329,7 @@ namespace Interop.LanneNex
 					Init();
 				}
 				_IWebBBSEvents_SinkHelper sinkHelper = new _IWebBBSEvents_SinkHelper();
-				int cookie = 0;
-				m_ConnectionPoint.Advise(sinkHelper, out cookie);
-				sinkHelper.m_dwCookie = cookie;
+				m_ConnectionPoint.Advise(sinkHelper, out sinkHelper.m_dwCookie);
 				sinkHelper.m_UpSelectCompleteDelegate = pDelegate;
 				m_aEventSinkHelpers.Add(sinkHelper);
 			}
