@@ -35,14 +35,10 @@ namespace PelroRia
                 if (args.Length == 0)
                     return;
 
-                Uri uri;
-                bool ok = Uri.TryCreate(
-                    args[0],
-                    UriKind.Absolute,
-                    out uri
-                );
-
-                if (!ok)
+                if (!Uri.TryCreate(
+                        args[0],
+                        UriKind.Absolute,
+                        out Uri uri))
                     return;
 
                 if (!uri.Scheme.Equals(
